@@ -46,20 +46,20 @@ internal static class Program {
         if(Encoding.UTF8.GetByteCount(Json.Serialize(values))>4096) throw new Failure("PROTOCOL");
         return values;
     }
-    private static void MissingRemove(SafeFileHandle directory,string name) { try { NativeOwner.Remove(directory,name,Sid); } catch(Win32Exception error) { if(error.NativeErrorCode!=2) throw; } }
+    private static void RemoveIfPresent(SafeFileHandle directory,string name) { try { NativeOwner.Remove(directory,name,Sid); } catch(Win32Exception error) { if(error.NativeErrorCode!=2) throw; } }
     private static void Cleanup() {
         if(Held==null) return;
         Exception deferred=null;
         // The failure is deferred so that the lock folder and the handles are still released. The
         // first error is rethrown at the end.
-        try { MissingRemove(Held.Handle,".core-owner.json"); } catch(Exception error) { deferred=error; }
+        try { RemoveIfPresent(Held.Handle,".core-owner.json"); } catch(Exception error) { deferred=error; }
         try {
             if(OwnerPin!=null) { OwnerPin.Dispose(); OwnerPin=null; }
             if(Legacy!=null) {
                 // The lock folder is renamed out of the fixed lock name first, so a new holder can
                 // create the lock at once even if the steps that follow fail.
                 try { NativeOwner.RenameWithinDirectory(Legacy,".core-released-"+Guid.NewGuid().ToString("N"),false); } catch(Exception error) { if(deferred==null) deferred=error; }
-                try { MissingRemove(Legacy,"owner"); } catch(Exception error) { if(deferred==null) deferred=error; }
+                try { RemoveIfPresent(Legacy,"owner"); } catch(Exception error) { if(deferred==null) deferred=error; }
                 try { NativeOwner.Delete(Legacy); } catch(Exception error) { if(deferred==null) deferred=error; }
             }
         } finally {
@@ -87,7 +87,7 @@ internal static class Program {
                 // lock with its owner appears at once, or the rename fails because the lock
                 // already exists (183) and the takeover path below runs.
                 try { NativeOwner.RenameWithinDirectory(legacy,".core-execution-lock",false); owned=true; }
-                catch { MissingRemove(legacy,"owner"); NativeOwner.Delete(legacy); legacy.Dispose(); legacy=null; throw; }
+                catch { RemoveIfPresent(legacy,"owner"); NativeOwner.Delete(legacy); legacy.Dispose(); legacy=null; throw; }
             } catch(Win32Exception error) {
                 // Only "already exists" means another holder may be present. Any other failure
                 // aborts the hold.
@@ -105,7 +105,7 @@ internal static class Program {
                 // Otherwise the lock folder is in an unexplained state and is reported as UNSAFE.
                 try { confirmed=Owner(legacy); } catch(Win32Exception missing) { if(missing.NativeErrorCode!=2||!recovery) throw new Failure("UNSAFE"); }
                 if(confirmed!=0) { try { using(SafeFileHandle currentProcess=Alive(confirmed)) throw new Failure("BUSY"); } catch(Failure owner) { if(owner.Code!="ESRCH") throw; } }
-                if(recovery) MissingRemove(legacy,"recovering");
+                if(recovery) RemoveIfPresent(legacy,"recovering");
                 // The marker is written before the owner file is touched, so a crash between the
                 // two steps leaves a trace that the next holder treats as stale recovery.
                 NativeOwner.CreateText(legacy,"recovering",Sid,pid.ToString());
@@ -113,9 +113,9 @@ internal static class Program {
                 // between the liveness check and now makes this attempt back off rather than
                 // overwrite it.
                 if(confirmed!=0&&Owner(legacy)!=confirmed) throw new Failure("BUSY");
-                MissingRemove(legacy,"owner");
+                RemoveIfPresent(legacy,"owner");
                 NativeOwner.CreateText(legacy,"owner",Sid,pid.ToString());
-                MissingRemove(legacy,"recovering");
+                RemoveIfPresent(legacy,"recovering");
                 owned=true;
             }
             if(owned) {
@@ -172,7 +172,7 @@ internal static class Program {
         // case-insensitively.
         if(Held==null||!string.Equals(trusted,Root,StringComparison.OrdinalIgnoreCase)) throw new Failure("PROTOCOL");
         if(op=="publish") { Dictionary<string,object> values=Endpoint(request.ContainsKey("endpoint")?request["endpoint"]:null); if(Number(values["pid"])!=Pid||Owner(Legacy)!=Pid) throw new Failure("UNSAFE"); NativeOwner.Write(Held.Handle,".core-owner.json",Sid,Json.Serialize(values)); return null; }
-        if(op=="remove") { MissingRemove(Held.Handle,".core-owner.json"); return null; }
+        if(op=="remove") { RemoveIfPresent(Held.Handle,".core-owner.json"); return null; }
         if(op=="release") { Cleanup(); exit=true; return null; }
         throw new Failure("PROTOCOL");
     }
