@@ -98,13 +98,13 @@ internal static class Program {
                 // A live recoverer means another process is mid-takeover, so this one reports
                 // BUSY. A dead recoverer's marker is stale and lets the takeover proceed even if
                 // "owner" is missing.
-                try { int recoveryPid=ParsePid(NativeOwner.Read(legacy,"recovering",Sid)); try { using(SafeFileHandle recoveryProcess=Alive(recoveryPid)) throw new Failure("BUSY"); } catch(Failure owner) { if(owner.Code!="ESRCH") throw; } recovery=true; }
+                try { int recoveryPid=ParsePid(NativeOwner.Read(legacy,"recovering",Sid)); try { using(SafeFileHandle recoveryProcess=Alive(recoveryPid)) throw new Failure("BUSY"); } catch(Failure failure) { if(failure.Code!="ESRCH") throw; } recovery=true; }
                 catch(Win32Exception missing) { if(missing.NativeErrorCode!=2) throw; }
                 int confirmed=0;
                 // A missing owner file is accepted only while a stale recovery is in progress.
                 // Otherwise the lock folder is in an unexplained state and is reported as UNSAFE.
                 try { confirmed=Owner(legacy); } catch(Win32Exception missing) { if(missing.NativeErrorCode!=2||!recovery) throw new Failure("UNSAFE"); }
-                if(confirmed!=0) { try { using(SafeFileHandle currentProcess=Alive(confirmed)) throw new Failure("BUSY"); } catch(Failure owner) { if(owner.Code!="ESRCH") throw; } }
+                if(confirmed!=0) { try { using(SafeFileHandle currentProcess=Alive(confirmed)) throw new Failure("BUSY"); } catch(Failure failure) { if(failure.Code!="ESRCH") throw; } }
                 if(recovery) RemoveIfPresent(legacy,"recovering");
                 // The marker is written before the owner file is touched, so a crash between the
                 // two steps leaves a trace that the next holder treats as stale recovery.
