@@ -217,10 +217,10 @@ internal static class NativeOwner
             if (ace.AceQualifier == AceQualifier.AccessDenied || TrustedDirectoryPrincipal(ace.SecurityIdentifier, sid))
                 continue;
             // A non-inherited allow entry for another principal that carries any of these rights
-            // fails the check on intermediate directories; inherit-only entries (flag 0x08) are
+            // fails the check on intermediate directories; inherit-only entries are
             // skipped there because they never apply to the directory itself. On the final
             // directory, any allow entry for an untrusted principal fails.
-            if (end || ((((byte)ace.AceFlags) & 0x08) == 0 && (ace.AccessMask & 0x500D0152) != 0))
+            if (end || ((ace.AceFlags & AceFlags.InheritOnly) == 0 && (ace.AccessMask & 0x500D0152) != 0))
                 throw new InvalidDataException("directory acl");
         }
     }

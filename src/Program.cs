@@ -193,7 +193,7 @@ internal static class Program {
                 int character;
                 // Stops reading when the character count reaches the limit, so an endless line
                 // cannot grow memory. The limit is checked again in bytes after reading.
-                while((character=Console.In.Read())!=-1&&character!=10) { if(line.Length>=16384) { Reply(false,null,"PROTOCOL"); return 2; } line.Append((char)character); }
+                while((character=Console.In.Read())!=-1&&character!='\n') { if(line.Length>=16384) { Reply(false,null,"PROTOCOL"); return 2; } line.Append((char)character); }
                 // End of input with an empty line ends the loop normally. A final line without a
                 // newline is still processed.
                 if(character==-1&&line.Length==0) return 0;
