@@ -131,7 +131,7 @@ internal static class NativeOwner
             SafeFileHandle handle;
             IoStatusBlock status;
             bool isCreate = newSecurity != null;
-            // The access mask depends on the purpose. Directories get traverse, list and attribute
+            // The access mask depends on the purpose. Directories get list and attribute
             // reads, plus DELETE when deleting. A writer lock gets read, write and append; a
             // create gets read, write and delete; otherwise a file gets read, plus DELETE when
             // deleting.
