@@ -149,10 +149,10 @@ internal static class Program {
     private static object Request(Dictionary<string,object> request,out bool exit) {
         exit=false;
         if(!request.ContainsKey("version")||!object.Equals(request["version"],1)||!request.ContainsKey("op")||!(request["op"] is string)||!request.ContainsKey("root")||!(request["root"] is string)) throw new Failure("PROTOCOL");
-        string op=(string)request["op"], trusted=(string)request["root"];
-        if(op=="hold") { Hold(trusted,Number(request.ContainsKey("pid")?request["pid"]:null)); return null; }
+        string op=(string)request["op"], rootPath=(string)request["root"];
+        if(op=="hold") { Hold(rootPath,Number(request.ContainsKey("pid")?request["pid"]:null)); return null; }
         if(op=="read"||op=="released") {
-            using(NativeOwner.Root root=NativeOwner.PinRoot(trusted,Sid,false)) {
+            using(NativeOwner.Root root=NativeOwner.PinRoot(rootPath,Sid,false)) {
                 if(op=="released") {
                     int pid=Number(request.ContainsKey("pid")?request["pid"]:null);
                     // With no lock folder, nobody holds it, so the pid counts as released.
@@ -170,7 +170,7 @@ internal static class Program {
         }
         // Publish, remove and release act only on the root held by this process, compared
         // case-insensitively.
-        if(Held==null||!string.Equals(trusted,Root,StringComparison.OrdinalIgnoreCase)) throw new Failure("PROTOCOL");
+        if(Held==null||!string.Equals(rootPath,Root,StringComparison.OrdinalIgnoreCase)) throw new Failure("PROTOCOL");
         if(op=="publish") { Dictionary<string,object> values=Endpoint(request.ContainsKey("endpoint")?request["endpoint"]:null); if(Number(values["pid"])!=Pid||Owner(Legacy)!=Pid) throw new Failure("UNSAFE"); NativeOwner.Write(Held.Handle,".core-owner.json",Sid,Json.Serialize(values)); return null; }
         if(op=="remove") { RemoveIfPresent(Held.Handle,".core-owner.json"); return null; }
         if(op=="release") { Cleanup(); exit=true; return null; }
